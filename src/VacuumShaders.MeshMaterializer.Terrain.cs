@@ -679,11 +679,11 @@ namespace VacuumShaders.MeshMaterializer
 			{
 				// An existing texture is reused and resized instead of being reallocated.
 				// SetPixels below needs tColors to have exactly width * height entries.
-				terrainAmbientOcclussionTexture.Resize(mmTerrainToMesh.vertexCountVertical, mmTerrainToMesh.vertexCountHorizontal, TextureFormat.ARGB32, false);
+				terrainAmbientOcclussionTexture.Resize(mmTerrainToMesh.vertexCountHorizontal, mmTerrainToMesh.vertexCountVertical, TextureFormat.ARGB32, false);
 			}
 			else
 			{
-				terrainAmbientOcclussionTexture = new Texture2D(mmTerrainToMesh.vertexCountVertical,mmTerrainToMesh.vertexCountHorizontal, TextureFormat.ARGB32, false);
+				terrainAmbientOcclussionTexture = new Texture2D(mmTerrainToMesh.vertexCountHorizontal,mmTerrainToMesh.vertexCountVertical, TextureFormat.ARGB32, false);
 			}
 			
 			// Clamp wrap lets the sampler in GenerateTerrain read index == width or height as the
