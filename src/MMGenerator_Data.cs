@@ -512,7 +512,7 @@ namespace VacuumShaders.MeshMaterializer
             {
                 for (int i = secondTextures.Length - 1; i >= 0; i--)
                 {                    
-                    if (!string.IsNullOrEmpty(mmMeshMainTexture.texture_2_Name))
+                    if (mmMeshMainTexture != null && !string.IsNullOrEmpty(mmMeshMainTexture.texture_2_Name))
                     {
                         if (mmMeshMainTexture.texture_2_useMipmap || mmMeshMainTexture.texture_2_useBlur)
                         {
