@@ -193,7 +193,6 @@ namespace UnityEngine
 
                 hit = true;
                 hitInfo.distance = distance;
-                hitInfo.point = ray.origin + ray.direction * distance;
             }
             return hit;
         }

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public enum ColorSpace { Gamma = 0, Linear = 1 }
 
@@ -118,7 +118,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.WriteLine(message);
     }
