@@ -55,7 +55,7 @@ namespace VacuumShaders.MeshMaterializer
 					//x,z - vertex position in shader space
 					Vector3 pos = new Vector3(u * u_step, 0, v * v_step);
 
-					pos.y = terrain.SampleHeight(pos);
+					pos.y = terrain.SampleHeight(pos + terrain.transform.position);
 					vertices[++index] = pos;
 					uv[index] = new Vector2(
 						Mathf.Clamp01(pos.x / terrainData.size.x),
@@ -671,7 +671,11 @@ namespace VacuumShaders.MeshMaterializer
 				
 		private static void GenerateTerrainAmbientOcclusionTexture_ForSingleMesh(Mesh _mesh)
 		{
+			// The texture holds the plain occlusion value: GenerateTerrain applies power, dirt, shadow colour and channel.
+			var given = (mmAmbientOcclusion.power, mmAmbientOcclusion.saveChannel, mmAmbientOcclusion.shadowColor, mmAmbientOcclusion.useDirtTexture);
+			(mmAmbientOcclusion.power, mmAmbientOcclusion.saveChannel, mmAmbientOcclusion.shadowColor, mmAmbientOcclusion.useDirtTexture) = (1, MMData_AmbientOcclusion.SAVE_CHANNEL.RGB_Override, Color.black, false);
 			Color[] tColors = GenerateMeshAmbientOcclusion(_mesh, terrainOriginalTransform, mmAmbientOcclusion);
+			(mmAmbientOcclusion.power, mmAmbientOcclusion.saveChannel, mmAmbientOcclusion.shadowColor, mmAmbientOcclusion.useDirtTexture) = given;
 			
 			
 			

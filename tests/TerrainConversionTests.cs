@@ -16,6 +16,8 @@ public class TerrainConversionTests
         // Grass on the left half, rock on the right
         Terrain terrain = Scene.Terrain(new Vector3(100, 20, 100), heights, new float[,,] { { { 1, 0 }, { 0, 1 } }, { { 1, 0 }, { 0, 1 } } },
             new SplatPrototype { texture = Scene.Solid(grass) }, new SplatPrototype { texture = Scene.Solid(rock) });
+        // Away from the origin; the vertices stay in the terrain's own space
+        terrain.transform.position = new Vector3(1000, 0, -500);
         Bake bake = new Bake { surface = { surfaceType = MMData_SurfaceInfo.SURFACE_TYPE.Smooth }, grid = { vertexCountHorizontal = 3, vertexCountVertical = 3 }, splat = { isEnabled = true } };
 
         Mesh mesh = bake.Terrain(terrain);
@@ -68,11 +70,10 @@ public class TerrainConversionTests
         Assert.All(mesh.colors, c => Assert.Equal(expected, c.a, 4));
     }
 
-    [Fact]
-    public void EachVertexOfANonSquareGridReadsItsOwnOcclusion()
+    // A 5 x 3 grid, 25 apart along x, flat but for a slope from x = 75 up to x = 100; within
+    // range 40 the slope occludes the column at x = 50 and not those at x = 0 and 25
+    static Mesh SlopedGrid(MMData_AmbientOcclusion.SAVE_CHANNEL saveChannel, float power)
     {
-        // A 5 x 3 grid, 25 apart along x, flat but for a slope from x = 75 up to x = 100; within
-        // range 40 the slope occludes the column at x = 50 and not those at x = 0 and 25
         float[,] heights = new float[5, 5];
         for (int z = 0; z < 5; z++) heights[z, 4] = 1;
         Terrain terrain = Scene.Terrain(new Vector3(100, 100, 100), heights, new float[1, 1, 0]);
@@ -80,10 +81,15 @@ public class TerrainConversionTests
         {
             surface = { surfaceType = MMData_SurfaceInfo.SURFACE_TYPE.Smooth },
             grid = { vertexCountHorizontal = 5, vertexCountVertical = 3 },
-            ao = { isEnabled = true, solver = MMData_AmbientOcclusion.SOLVER.Raycast, range = 40, intensity = 8 },
+            ao = { isEnabled = true, solver = MMData_AmbientOcclusion.SOLVER.Raycast, range = 40, intensity = 8, saveChannel = saveChannel, power = power },
         };
+        return bake.Terrain(terrain);
+    }
 
-        Mesh mesh = bake.Terrain(terrain);
+    [Fact]
+    public void EachVertexOfANonSquareGridReadsItsOwnOcclusion()
+    {
+        Mesh mesh = SlopedGrid(MMData_AmbientOcclusion.SAVE_CHANNEL.RGB_Override, 1);
 
         for (int v = 0; v < 3; v++)
         {
@@ -91,6 +97,19 @@ public class TerrainConversionTests
             Assert.Equal(1f, mesh.colors[v * 5 + 1].r);
             Assert.InRange(mesh.colors[v * 5 + 2].r, 0f, 0.99f);
         }
+    }
+
+    [Fact]
+    public void TerrainOcclusionIsEncodedOnceInTheChosenChannel()
+    {
+        Mesh once = SlopedGrid(MMData_AmbientOcclusion.SAVE_CHANNEL.Alpha, 1);
+        Mesh squared = SlopedGrid(MMData_AmbientOcclusion.SAVE_CHANNEL.Alpha, 2);
+
+        Color foot = once.colors[2];
+        Assert.Equal((1f, 1f, 1f), (foot.r, foot.g, foot.b));
+        Assert.InRange(foot.a, 0.01f, 0.99f);
+        Assert.Equal(1f, once.colors[0].a);
+        Assert.Equal(foot.a * foot.a, squared.colors[2].a, 4);
     }
 
     [Fact]
