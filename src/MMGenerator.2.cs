@@ -108,9 +108,8 @@ namespace VacuumShaders.MeshMaterializer
 				int[] triangles = _mesh.triangles;
 				 
 				Vector4[] outTangents;
-				// Tangents use the arrays read at entry, taken before displacement and before
-				// normals were recalculated above.
-				GenerateTangents(vertices, triangles, normals, uv, out outTangents);
+				// Tangents use the displaced vertices and the normals the mesh now has.
+				GenerateTangents(_mesh.vertices, triangles, _mesh.normals, uv, out outTangents);
 				_mesh.tangents = outTangents;
 			}
 
@@ -433,6 +432,7 @@ namespace VacuumShaders.MeshMaterializer
 			occlusionCam.targetTexture = null;
 
 			renderTexture.Release();
+			UnityEngine.Object.DestroyImmediate(renderTexture);
 			renderTexture = null;
 			RenderTexture.active = renderTextureBackup;
 
@@ -518,7 +518,7 @@ namespace VacuumShaders.MeshMaterializer
 			Vector2[] texcoords = _mesh.uv;
 
 			bool enableDirtTexture = false;
-			if(_mmAmbientOcclusion.useDirtTexture)
+			if(_mmAmbientOcclusion != null && _mmAmbientOcclusion.useDirtTexture)
 			{
 				enableDirtTexture = TextureCanBeBacked(_mmAmbientOcclusion.dirtTexture, _mesh);
 			}
@@ -562,6 +562,12 @@ namespace VacuumShaders.MeshMaterializer
 
 			for(int i = 0; i < _mesh.vertexCount; i++)
 			{
+				if(_mmAmbientOcclusion == null)
+				{
+					colors[i] = Color.white;
+					continue;
+				}
+
 				// The two solvers return different scales. Render values are brightness from 0 to
 				// 1, where 1 means unoccluded. Raycast values are summed hit weights from 0 to
 				// rayCount. For example, a render value of 0.8 at intensity 2 gives 1 - 0.4 = 0.6,
@@ -681,7 +687,7 @@ namespace VacuumShaders.MeshMaterializer
 					rayTransformedDirection *= _mmAmbientOcclusion.range / rayTransformedDirection.magnitude;
 					
 					RaycastHit hit;
-					if(meshCollider.Raycast(new Ray(localVertex - reflectedRay * .1f, rayTransformedDirection), out hit, Vector3.Magnitude(localVertex + (rayTransformedDirection))) && hit.distance > MMData_AmbientOcclusion.GetMinRange())
+					if(meshCollider.Raycast(new Ray(localVertex - reflectedRay * .1f, rayTransformedDirection), out hit, _mmAmbientOcclusion.range) && hit.distance > MMData_AmbientOcclusion.GetMinRange())
 					{
 						// Hits are weighted by closeness. With range 1, a hit at 0.25 adds 0.75.
 						// Hits closer than the minimum range are ignored.

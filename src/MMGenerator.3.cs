@@ -136,6 +136,7 @@ namespace VacuumShaders.MeshMaterializer
             RenderTexture.active = null;
             occlusion.targetTexture = null;
             rendText.Release( );
+            UnityEngine.Object.DestroyImmediate( rendText );
             rendText = null;
 
             RenderTexture.active = rTActiveXML;

@@ -473,7 +473,7 @@ namespace VacuumShaders.MeshMaterializer
                     {
                         // colIndirectLight is already in flat order, so the flat corner indices
                         // read it directly.
-                        GetSampledColor((int)mmAmbientOcclusion.samplingType, colIndirectLight[f1], colIndirectLight[f2], colIndirectLight[f3], out colIndirectLightSampled[0], out colIndirectLightSampled[1], out colIndirectLightSampled[2]);
+                        GetSampledColor((int)mmIndirectLighting.samplingType, colIndirectLight[f1], colIndirectLight[f2], colIndirectLight[f3], out colIndirectLightSampled[0], out colIndirectLightSampled[1], out colIndirectLightSampled[2]);
                     }
 
                     #endregion

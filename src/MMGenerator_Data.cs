@@ -134,6 +134,7 @@ namespace VacuumShaders.MeshMaterializer
                         {
                             buildInfo.Add(CONVERTION_INFO.Terrain_Splatmap_Has_No_Mipmaps);
                             buildInfoFull.Add("(" + terrain.name + ") splat texture (" + terrain.terrainData.splatPrototypes[i].texture.name + ") has no mipmaps. Terrain texture will be baked without mipmaps.");
+                            splatmaps[i] = UnityEngine.Object.Instantiate(splatmaps[i]);
                         }
                         else
                         {
@@ -397,6 +398,7 @@ namespace VacuumShaders.MeshMaterializer
                                 {
                                     buildInfo.Add(CONVERTION_INFO.Lightmap_Has_No_Mipmaps);
                                     buildInfoFull.Add("(" + terrain.name + ") lightmap texture has no mipmaps. Lightmap will be baked without mipmaps.");
+                                    lightMapTexture = UnityEngine.Object.Instantiate(lightMapTexture);
                                 }
                                 else
                                 {
@@ -626,6 +628,7 @@ namespace VacuumShaders.MeshMaterializer
             if (indirectLightingMipmapCube != null)
             {
                 UnityEngine.Object.DestroyImmediate(indirectLightingMipmapCube);
+                mmIndirectLighting.cubeMap = indirectLightingOriginalCube;
             }
 
           

@@ -371,6 +371,7 @@ namespace VacuumShaders.MeshMaterializer
                             {
                                 buildInfo.Add(CONVERTION_INFO.Mesh_Texture_1_Has_No_Mipmaps);
                                 buildInfoFull.Add("(" + renderer.name + ") materials[" + d + "] texture parameter (" + mmMeshMainTexture.texture_1_Name + ") has no mipmaps. Main texture will be baked without mipmaps.");
+                                mainTextures_list[d] = Object.Instantiate(mainTextures_list[d]);
                             }
                             else
                             {
@@ -414,8 +415,8 @@ namespace VacuumShaders.MeshMaterializer
 
                             // Without mipmapping, the blurred pixels go into a new texture rather
                             // than into the texture taken from the material. With mipmapping, the
-                            // list already holds the texture returned by GetTextureByMipmap, and
-                            // that texture is resized.
+                            // list already holds a copy (the texture returned by GetTextureByMipmap,
+                            // or of a texture with a single mip level), and that copy is resized.
                             if (!mmMeshMainTexture.texture_1_useMipmap)
                             {
                                 mainTextures_list[d] = new Texture2D(blured_tex.width, blured_tex.height);
@@ -601,6 +602,7 @@ namespace VacuumShaders.MeshMaterializer
                             {
                                 buildInfo.Add(CONVERTION_INFO.Mesh_Texture_2_Has_No_Mipmaps);
                                 buildInfoFull.Add("(" + renderer.name + ") materials[" + d + "] texture parameter (" + mmMeshMainTexture.texture_2_Name + ") has no mipmaps. Second texture will be baked without mipmaps.");
+                                secondTextures_list[d] = Object.Instantiate(secondTextures_list[d]);
                             }
                             else
                             {
@@ -742,7 +744,7 @@ namespace VacuumShaders.MeshMaterializer
 
 
 
-                            if (mmIndirectLighting.useMipMps)
+                            if (mmIndirectLighting.useMipMps && mmIndirectLighting.cubeMap.mipmapCount > 1)
                             {
                                 // Same mip choice as for 2D textures, for example 10 levels with
                                 // bias 0.5 give mip 5.
@@ -751,7 +753,9 @@ namespace VacuumShaders.MeshMaterializer
                                 indirectLightingMipmapCube = GetTextureByMipmap(mmIndirectLighting.cubeMap, mip);
 
                                 // From here on the settings object refers to the mip copy, which
-                                // is also kept in indirectLightingMipmapCube.
+                                // is also kept in indirectLightingMipmapCube, until Cleanup() gives
+                                // it back the cube map kept in indirectLightingOriginalCube.
+                                indirectLightingOriginalCube = mmIndirectLighting.cubeMap;
                                 mmIndirectLighting.cubeMap = indirectLightingMipmapCube;
                             }
                         }
@@ -969,6 +973,7 @@ namespace VacuumShaders.MeshMaterializer
                             {
                                 buildInfo.Add(CONVERTION_INFO.Lightmap_Has_No_Mipmaps);
                                 buildInfoFull.Add("(" + renderer.name + ") lightmap texture has no mipmaps. Lightmap will be baked without mipmaps.");
+                                lightMapTexture = Object.Instantiate(lightMapTexture);
                             }
                             else
                             {
@@ -1203,6 +1208,7 @@ namespace VacuumShaders.MeshMaterializer
                         {
                             buildInfo.Add(CONVERTION_INFO.Displace_Texture_Has_No_Mipmaps);
                             buildInfoFull.Add("(" + renderer.name + ") materials[" + d + "] texture parameter (" + mmMeshDisplace.textureName + ") has no mipmaps. Vertex displace will be baked without mipmaps.");
+                            displaceTextures_list[d] = Object.Instantiate(displaceTextures_list[d]);
                         }
                         else
                         {

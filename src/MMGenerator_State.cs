@@ -54,6 +54,7 @@ namespace VacuumShaders.MeshMaterializer
 
         static List<Texture2D> proceduralTextures;
         static Cubemap indirectLightingMipmapCube;
+        static Cubemap indirectLightingOriginalCube;
         static Texture2D terrainAmbientOcclussionTexture;
         static Transform terrainOriginalTransform;
         static GameObject occlusionGO;

@@ -147,6 +147,35 @@ public class MeshConversionTests
         Sample(bake, noMips, edge, edge, edge);
         Assert.Contains(CONVERTION_INFO.Mesh_Texture_1_Has_No_Mipmaps, bake.info);
     }
+
+    [Fact]
+    public void MipmapAndBlurWorkOnCopiesOfSingleLevelTextures()
+    {
+        Texture2D main = Scene.SingleLevel(), second = Scene.SingleLevel(), displace = Scene.SingleLevel(), lightmap = Scene.SingleLevel();
+        LightmapSettings.lightmaps = new[] { new LightmapData { lightmapFar = lightmap } };
+        try
+        {
+            Mesh quad = Scene.Quad(false);
+            quad.uv2 = quad.uv;
+            MeshRenderer renderer = Scene.Renderer(quad, Scene.Material(("_MainTex", main), ("_Detail", second), ("_Disp", displace)));
+            renderer.lightmapIndex = 0;
+            Bake bake = new Bake
+            {
+                texture = { isEnabled = true, texture_1_Name = "_MainTex", texture_1_useMipmap = true, texture_1_useBlur = true, texture_2_Name = "_Detail", texture_2_useMipmap = true, texture_2_useBlur = true },
+                displace = { isEnabled = true, textureName = "_Disp", useMipmap = true, useBlur = true },
+                lightmap = { isEnabled = true, useMipmap = true, useBlur = true },
+            };
+
+            Assert.NotNull(bake.Mesh(renderer));
+
+            Assert.Contains(CONVERTION_INFO.Lightmap_Has_No_Mipmaps, bake.info);
+            Scene.Intact(main, second, displace, lightmap);
+        }
+        finally
+        {
+            LightmapSettings.lightmaps = new LightmapData[0];
+        }
+    }
 }
 
 class Tolerance : System.Collections.Generic.IEqualityComparer<float>

@@ -21,6 +21,13 @@ public class MeshStageTests
 
         // 0.5 to the power 2, times 0.1
         Assert.All(mesh.vertices, v => Assert.Equal(0.025f, v.z, 5));
+
+        // A ramp lifts the right edge by 1: the tangents follow the tilted surface
+        Texture2D ramp = Scene.Texture(2, 1, Color.black, Color.red);
+        ramp.wrapMode = TextureWrapMode.Clamp;
+        Bake tilted = new Bake { displace = { isEnabled = true, textureName = "_Disp", readFrom = MMData_MeshDisplace.READ_FROM.R, recalculateNormals = true, recalculateTangents = true } };
+        Mesh slope = tilted.Mesh(Scene.Renderer(WithNormals(Scene.Quad(false), Vector3.forward), Scene.Material(("_Disp", ramp))));
+        Assert.All(slope.tangents, t => Assert.Equal(0.7071f, t.z, 3));
     }
 
     [Theory]
@@ -119,18 +126,26 @@ public class MeshStageTests
     [Fact]
     public void CubeMapFaceIsChosenByTheWorldNormalAndContrastPivotsOnGray()
     {
-        Cubemap cube = new Cubemap(4, TextureFormat.ARGB32, false);
+        Cubemap cube = new Cubemap(4, TextureFormat.ARGB32, true);
         float[] faces = { 0.1f, 0.2f, 0.7f, 0.4f, 0.5f, 0.6f };
         for (int f = 0; f < 6; f++)
             cube.SetPixels(Enumerable.Repeat(new Color(faces[f], faces[f], faces[f], 1), 16).ToArray(), (CubemapFace)f);
         cube.Apply();
-        Bake bake = new Bake { indirect = { isEnabled = true, solver = MMData_IndirectLighting.SOLVER.CubeMap, cubeMap = cube, contrast = 2 } };
+        Bake bake = new Bake { indirect = { isEnabled = true, solver = MMData_IndirectLighting.SOLVER.CubeMap, cubeMap = cube, contrast = 2, useMipMps = true } };
         MeshRenderer turned = Floor();
         turned.transform.rotation = Quaternion.Euler(0, 0, 90);
 
         // Up reads PositiveY, 0.7; turned a quarter about z the normal points along -x, NegativeX, 0.2
         Scene.Equal(new Color(0.9f, 0.9f, 0.9f, 1), bake.Mesh(Floor()).colors[0]);
         Scene.Equal(new Color(-0.1f, -0.1f, -0.1f, 1), bake.Mesh(turned).colors[0]);
+        // The second conversion read the cube map's mip copy again; the settings keep the cube map
+        Assert.Same(cube, bake.indirect.cubeMap);
+
+        // Per-vertex indirect light stays per vertex when the occlusion is sampled flat
+        MeshRenderer mixed = Floor();
+        mixed.GetComponent<MeshFilter>().sharedMesh.normals = new[] { Vector3.up, Vector3.up, -Vector3.right, Vector3.up };
+        Bake flatAO = new Bake { indirect = { isEnabled = true, solver = MMData_IndirectLighting.SOLVER.CubeMap, cubeMap = cube, contrast = 2 }, ao = { isEnabled = true, samplingType = MMData_AmbientOcclusion.SAMPLING_TYPE.Flat } };
+        Assert.Equal(new[] { 0.9f, 0.9f, -0.1f }, flatAO.Mesh(mixed).colors.Take(3).Select(c => c.r), new Tolerance());
     }
 
     // A floor from x = 0 to 2 facing up and a wall at x = 2.5 facing it; the wall occludes the
@@ -162,9 +177,14 @@ public class MeshStageTests
 
         Mesh inAlpha = alpha.Mesh(FloorAndWall());
         Mesh inRgb = rgb.Mesh(FloorAndWall());
+        // Near the world origin the same rays find the same wall
+        MeshRenderer moved = FloorAndWall();
+        moved.transform.position = new Vector3(-2.5f, 0, 0);
+        Mesh atOrigin = new Bake { ao = { isEnabled = true, solver = MMData_AmbientOcclusion.SOLVER.Raycast, saveChannel = MMData_AmbientOcclusion.SAVE_CHANNEL.Alpha } }.Mesh(moved);
 
         Assert.All(FloorAO(inAlpha, 0, c => c.a), ao => Assert.Equal(1f, ao));
         Assert.All(FloorAO(inAlpha, 2, c => c.a), ao => Assert.InRange(ao, 0.05f, 0.99f));
+        Assert.Equal(FloorAO(inAlpha, 2, c => c.a), FloorAO(atOrigin, 2, c => c.a), new Tolerance());
         Assert.All(inAlpha.colors, c => Assert.Equal(1f, c.r));
         // With a black shadow colour RGB_Override stores the same value in RGB
         Assert.Equal(FloorAO(inAlpha, 2, c => c.a), FloorAO(inRgb, 2, c => c.r), new Tolerance());

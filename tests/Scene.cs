@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using VacuumShaders.MeshMaterializer;
 using Xunit;
@@ -20,6 +21,19 @@ static class Scene
     }
 
     public static Texture2D Solid(Color c) => Texture(2, 2, c, c, c, c);
+
+    // A gray 8 x 1 texture without a mip chain.
+    public static Texture2D SingleLevel()
+    {
+        Texture2D texture = new Texture2D(8, 1, TextureFormat.ARGB32, false) { name = "single" };
+        texture.SetPixels(Enumerable.Repeat(Color.gray, 8).ToArray());
+        texture.Apply();
+        return texture;
+    }
+
+    // The texture is still there, at its own size.
+    public static void Intact(params Texture2D[] textures) =>
+        Assert.All(textures, t => Assert.True(t != null && t.width == 8 && t.height == 1));
 
     public static Material Material(params (string name, object value)[] properties)
     {

@@ -70,6 +70,28 @@ public class TerrainConversionTests
         Assert.All(mesh.colors, c => Assert.Equal(expected, c.a, 4));
     }
 
+    [Fact]
+    public void MipmapAndBlurWorkOnCopiesOfSingleLevelSplatAndLightmapTextures()
+    {
+        Texture2D splat = Scene.SingleLevel(), lightmap = Scene.SingleLevel();
+        LightmapSettings.lightmaps = new[] { new LightmapData { lightmapFar = lightmap } };
+        try
+        {
+            Terrain terrain = Scene.Terrain(Vector3.one, new float[2, 2], new float[1, 1, 1], new SplatPrototype { texture = splat });
+            terrain.lightmapIndex = 0;
+            Bake bake = new Bake { splat = { isEnabled = true, useMipmap = true, useBlur = true }, lightmap = { isEnabled = true, useMipmap = true, useBlur = true } };
+
+            Assert.NotNull(bake.Terrain(terrain));
+
+            Assert.Contains(CONVERTION_INFO.Lightmap_Has_No_Mipmaps, bake.info);
+            Scene.Intact(splat, lightmap);
+        }
+        finally
+        {
+            LightmapSettings.lightmaps = new LightmapData[0];
+        }
+    }
+
     // A 5 x 3 grid, 25 apart along x, flat but for a slope from x = 75 up to x = 100; within
     // range 40 the slope occludes the column at x = 50 and not those at x = 0 and 25
     static Mesh SlopedGrid(MMData_AmbientOcclusion.SAVE_CHANNEL saveChannel, float power)

@@ -49,6 +49,13 @@ namespace UnityEngine
             for (int m = 0; m < count; m++) levels[m] = new Color[LevelWidth(m) * LevelHeight(m)];
         }
 
+        protected override Object Clone()
+        {
+            Texture2D copy = (Texture2D)base.Clone();
+            copy.levels = Array.ConvertAll(levels, level => (Color[])level.Clone());
+            return copy;
+        }
+
         int LevelWidth(int mip) => Math.Max(1, width >> mip);
         int LevelHeight(int mip) => Math.Max(1, height >> mip);
 
