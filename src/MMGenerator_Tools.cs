@@ -61,40 +61,40 @@ namespace VacuumShaders.MeshMaterializer
 
             // create camera for rendering the occlusion 
             occlusionGO = new GameObject( "occlusionGO" );
-            Camera occlusion = occlusionGO.AddComponent<Camera>( );
+            Camera occlusionCam = occlusionGO.AddComponent<Camera>( );
             // A disabled camera renders only on the explicit Render() calls below.
-            occlusion.enabled = false;
-            Internal.OcclusionRenderCamera ocColScr = occlusion.gameObject.AddComponent<Internal.OcclusionRenderCamera>( );
+            occlusionCam.enabled = false;
+            Internal.OcclusionRenderCamera occlusionRenderCamera = occlusionCam.gameObject.AddComponent<Internal.OcclusionRenderCamera>( );
 
             // setup camera for occlusion render 
-            occlusion.clearFlags = CameraClearFlags.SolidColor;
+            occlusionCam.clearFlags = CameraClearFlags.SolidColor;
             // The white background is the unoccluded value. Geometry past farClipPlane, the
             // occlusion distance, does not darken a vertex.
-            occlusion.backgroundColor = Color.white;
-            occlusion.cullingMask = _mmAmbientOcclusion.layerMask.value;
+            occlusionCam.backgroundColor = Color.white;
+            occlusionCam.cullingMask = _mmAmbientOcclusion.layerMask.value;
             // The wide field of view covers much of the hemisphere above the surface. Aspect 1
             // matches the square 32x32 target.
-            occlusion.fieldOfView = 100;
-            occlusion.nearClipPlane = 0.01f;
-            occlusion.farClipPlane = _mmAmbientOcclusion.occlusionDistance;
-            occlusion.renderingPath = RenderingPath.Forward;
-            occlusion.aspect = 1;
+            occlusionCam.fieldOfView = 100;
+            occlusionCam.nearClipPlane = 0.01f;
+            occlusionCam.farClipPlane = _mmAmbientOcclusion.occlusionDistance;
+            occlusionCam.renderingPath = RenderingPath.Forward;
+            occlusionCam.aspect = 1;
 
             // set occlusion render shader
             Shader shader = Shader.Find( "Hidden/VacuumShaders/Per-Vertex Ambient Occlusion" );
             // An empty tag replaces the shader of every rendered object.
-            occlusion.SetReplacementShader( shader, string.Empty );
+            occlusionCam.SetReplacementShader( shader, string.Empty );
 
 
             // create occlusion render texture
-            RenderTexture rendText = new RenderTexture( 32 , 32 , 16 , RenderTextureFormat.ARGB32 );
+            RenderTexture renderTexture = new RenderTexture( 32 , 32 , 16 , RenderTextureFormat.ARGB32 );
             // The currently active render texture is saved here and restored after the loop.
-            RenderTexture rTActiveXML = RenderTexture.active;
+            RenderTexture renderTextureBackup = RenderTexture.active;
 
             // bind texture 
-            RenderTexture.active = rendText;
-            occlusion.targetTexture = rendText;
-            occlusion.pixelRect = new Rect( 0 , 0 , RenderTexture.active.width , RenderTexture.active.height );
+            RenderTexture.active = renderTexture;
+            occlusionCam.targetTexture = renderTexture;
+            occlusionCam.pixelRect = new Rect( 0 , 0 , RenderTexture.active.width , RenderTexture.active.height );
 
 
             // create array for storing vertex occlusion values
@@ -117,13 +117,13 @@ namespace VacuumShaders.MeshMaterializer
                 occlusionGO.transform.position = pointInWorld;
                 occlusionGO.transform.LookAt( pointInWorld + normalInWorld );
 
-                ocColScr.isRendering = true;
-                occlusion.Render( );
+                occlusionRenderCamera.isRendering = true;
+                occlusionCam.Render( );
 
-                while ( ocColScr.isRendering ) { }
+                while ( occlusionRenderCamera.isRendering ) { }
 
                 // Only the red channel is kept as the vertex occlusion value.
-                v3_verticesOcclusion[ i ] = ocColScr.vertexAOValue.r;
+                v3_verticesOcclusion[ i ] = occlusionRenderCamera.vertexAOValue.r;
             }
 
             // destroy recalculated normals
@@ -134,12 +134,12 @@ namespace VacuumShaders.MeshMaterializer
             }
 
             RenderTexture.active = null;
-            occlusion.targetTexture = null;
-            rendText.Release( );
-            UnityEngine.Object.DestroyImmediate( rendText );
-            rendText = null;
+            occlusionCam.targetTexture = null;
+            renderTexture.Release( );
+            UnityEngine.Object.DestroyImmediate( renderTexture );
+            renderTexture = null;
 
-            RenderTexture.active = rTActiveXML;
+            RenderTexture.active = renderTextureBackup;
             UnityEngine.Object.DestroyImmediate( occlusionGO );
 
 
@@ -174,8 +174,8 @@ namespace VacuumShaders.MeshMaterializer
             // These are base-2 exponents, not pixel sizes. A 1024x512 source with _mipmap 2 gives
             // exponents 8 and 7, so the backup is 256x128. Clamping at 0 makes a fully skipped
             // axis 1 pixel wide.
-            int width = Pow2( _srcTexture.width ) - _mipmap;
-            int height = Pow2( _srcTexture.height ) - _mipmap;
+            int width = Log2( _srcTexture.width ) - _mipmap;
+            int height = Log2( _srcTexture.height ) - _mipmap;
 
             if ( width < 0 ) width = 0;
             if ( height < 0 ) height = 0;
@@ -725,33 +725,33 @@ namespace VacuumShaders.MeshMaterializer
         }
 
         /// <summary>
-        /// Checks if 'PreserveTexture on MeshRenderer' functionality can be used ( sharedMaterial must have a texture which is readable and original mesh must have UVs, else texture won't be backed )
+        /// Checks if 'PreserveTexture on MeshRenderer' functionality can be used ( sharedMaterial must have a texture which is readable and original mesh must have UVs, else texture won't be baked )
         /// </summary>  
         /// <param name="_texture">Texture to check</param> 
         /// <param name="origMesh">Original mesh of the texture</param>
         /// <returns>
-        /// Texture can be backed ?
+        /// Texture can be baked ?
         /// </returns>
-        private static bool TextureCanBeBacked( Texture2D _texture , Mesh origMesh )
+        private static bool TextureCanBeBaked( Texture2D _texture , Mesh origMesh )
         {
-            bool backup = true;
+            bool canBeBaked = true;
 
             // No Texture
             if ( _texture == null )
-                backup = false;
+                canBeBaked = false;
 
             // No UVs
-            if ( backup )
+            if ( canBeBaked )
                 if ( origMesh.uv == null || origMesh.uv.Length != origMesh.vertexCount )
-                    backup = false;
+                    canBeBaked = false;
 
             // Texture not readable
-            if ( backup )
+            if ( canBeBaked )
                 if ( !IsTextureReadable( _texture ) )
-                    backup = false;
+                    canBeBaked = false;
 
             // In some cases texture can be non-readable even if 'Is Readable' is checked
-            if ( backup )
+            if ( canBeBaked )
             {
                 try
                 {
@@ -761,11 +761,11 @@ namespace VacuumShaders.MeshMaterializer
                 }
                 catch
                 {
-                    backup = false;
+                    canBeBaked = false;
                 }
             }
 
-            return backup;
+            return canBeBaked;
         }      
 
         /// <summary>
@@ -775,7 +775,7 @@ namespace VacuumShaders.MeshMaterializer
         /// <returns>
         /// Processed value
         /// </returns>
-        private static int Pow2( int _value )
+        private static int Log2( int _value )
         {
             // Only exact powers of two from 2 to 8192 map to their base-2 exponent, so 1024 gives
             // 10. Any other value, including 1 and non-power-of-two sizes, falls through and

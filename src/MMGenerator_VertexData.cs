@@ -520,7 +520,7 @@ namespace VacuumShaders.MeshMaterializer
 			bool enableDirtTexture = false;
 			if(_mmAmbientOcclusion != null && _mmAmbientOcclusion.useDirtTexture)
 			{
-				enableDirtTexture = TextureCanBeBacked(_mmAmbientOcclusion.dirtTexture, _mesh);
+				enableDirtTexture = TextureCanBeBaked(_mmAmbientOcclusion.dirtTexture, _mesh);
 			}
 
 			if(_mmAmbientOcclusion == null || _mmAmbientOcclusion.isEnabled == false)
