@@ -230,7 +230,7 @@ namespace VacuumShaders.MeshMaterializer
                             GetSampledColor((int)mmMeshMainTexture.samplingType, col[f1], col[f2], col[f3], out col1, out col2, out col3);
                             // Alpha is forced to 1 so multiplying by the vertex colour never
                             // changes alpha; alpha is decided by the alpha switch further down.
-                            col1.a = col2.a = col3.a = 1; //For future MM 1.5
+                            col1.a = col2.a = col3.a = 1;
                             colMainTexture[0] *= col1;
                             colMainTexture[1] *= col2;
                             colMainTexture[2] *= col3;
@@ -250,9 +250,7 @@ namespace VacuumShaders.MeshMaterializer
 
                         if (perSubMeshData[s].mainTexture)
                         {
-                            // The suffixes R, G and Z name the triangle's first, second and third
-                            // corner, not colour channels.
-                            float main_Texture_Alpha_R = 0, main_Texture_Alpha_G = 0, main_Texture_Alpha_Z = 0;
+                            float mainTexture_Alpha_1 = 0, mainTexture_Alpha_2 = 0, mainTexture_Alpha_3 = 0;
 
                             //Multiple textures
                             Vector2 uv_1 = Vector2.Scale(mainTextures_Scale[mainTexturesIDs[s]], uv00[f1]) + mainTextures_Offset[mainTexturesIDs[s]];
@@ -263,14 +261,14 @@ namespace VacuumShaders.MeshMaterializer
                             GetSampledTexture((int)mmMeshMainTexture.samplingType, mainTextures[mainTexturesIDs[s]], uv_1, uv_2, uv_3, out mainTexture_1, out mainTexture_2, out mainTexture_3);
                             // The main texture's alpha is captured before blending overwrites
                             // mainTexture_*.a, so the alpha modes below read the unblended value.
-                            main_Texture_Alpha_R = mainTexture_1.a; main_Texture_Alpha_G = mainTexture_2.a; main_Texture_Alpha_Z = mainTexture_3.a;
+                            mainTexture_Alpha_1 = mainTexture_1.a; mainTexture_Alpha_2 = mainTexture_2.a; mainTexture_Alpha_3 = mainTexture_3.a;
 
 
 
                             // With no second texture these stay clear and their alphas stay 0,
                             // which the alpha modes below rely on.
                             Color secondTexture_1 = Color.clear, secondTexture_2 = Color.clear, secondTexture_3 = Color.clear;
-                            float secondTexture_Alpha_R = 0, secondTexture_Alpha_G = 0, secondTexture_Alpha_Z = 0;
+                            float secondTexture_Alpha_1 = 0, secondTexture_Alpha_2 = 0, secondTexture_Alpha_3 = 0;
 
                             if (!string.IsNullOrEmpty(mmMeshMainTexture.texture_2_Name) && perSubMeshData[s].secondTexture) //Only if property exists inside mm.texture.properties 
                             {
@@ -279,7 +277,7 @@ namespace VacuumShaders.MeshMaterializer
                                 uv_3 = Vector2.Scale(secondTextures_Scale[secondTexturesIDs[s]], uv00[f3]) + secondTextures_Offset[secondTexturesIDs[s]];
 
                                 GetSampledTexture((int)mmMeshMainTexture.samplingType, secondTextures[secondTexturesIDs[s]], uv_1, uv_2, uv_3, out secondTexture_1, out secondTexture_2, out secondTexture_3);
-                                secondTexture_Alpha_R = secondTexture_1.a; secondTexture_Alpha_G = secondTexture_2.a; secondTexture_Alpha_Z = secondTexture_3.a;
+                                secondTexture_Alpha_1 = secondTexture_1.a; secondTexture_Alpha_2 = secondTexture_2.a; secondTexture_Alpha_3 = secondTexture_3.a;
 
 
                                 switch (mmMeshMainTexture.texture_2_blendType)
@@ -318,27 +316,27 @@ namespace VacuumShaders.MeshMaterializer
                                     case MMData_MeshTextureAndColor.BLEND_TYPE.MainTextureAlpha:
                                         // Main alpha 1 keeps the main texture; main alpha 0 shows
                                         // the second.
-                                        mainTexture_1 = Color.Lerp(secondTexture_1, mainTexture_1, main_Texture_Alpha_R);
-                                        mainTexture_2 = Color.Lerp(secondTexture_2, mainTexture_2, main_Texture_Alpha_G);
-                                        mainTexture_3 = Color.Lerp(secondTexture_3, mainTexture_3, main_Texture_Alpha_Z);
+                                        mainTexture_1 = Color.Lerp(secondTexture_1, mainTexture_1, mainTexture_Alpha_1);
+                                        mainTexture_2 = Color.Lerp(secondTexture_2, mainTexture_2, mainTexture_Alpha_2);
+                                        mainTexture_3 = Color.Lerp(secondTexture_3, mainTexture_3, mainTexture_Alpha_3);
                                         break;
 
                                     case MMData_MeshTextureAndColor.BLEND_TYPE.MainTextureAlphaInvert:
-                                        mainTexture_1 = Color.Lerp(mainTexture_1, secondTexture_1, main_Texture_Alpha_R);
-                                        mainTexture_2 = Color.Lerp(mainTexture_2, secondTexture_2, main_Texture_Alpha_G);
-                                        mainTexture_3 = Color.Lerp(mainTexture_3, secondTexture_3, main_Texture_Alpha_Z);
+                                        mainTexture_1 = Color.Lerp(mainTexture_1, secondTexture_1, mainTexture_Alpha_1);
+                                        mainTexture_2 = Color.Lerp(mainTexture_2, secondTexture_2, mainTexture_Alpha_2);
+                                        mainTexture_3 = Color.Lerp(mainTexture_3, secondTexture_3, mainTexture_Alpha_3);
                                         break;
 
                                     case MMData_MeshTextureAndColor.BLEND_TYPE.SecondTextureAlpha:
-                                        mainTexture_1 = Color.Lerp(mainTexture_1, secondTexture_1, secondTexture_Alpha_R);
-                                        mainTexture_2 = Color.Lerp(mainTexture_2, secondTexture_2, secondTexture_Alpha_G);
-                                        mainTexture_3 = Color.Lerp(mainTexture_3, secondTexture_3, secondTexture_Alpha_Z);
+                                        mainTexture_1 = Color.Lerp(mainTexture_1, secondTexture_1, secondTexture_Alpha_1);
+                                        mainTexture_2 = Color.Lerp(mainTexture_2, secondTexture_2, secondTexture_Alpha_2);
+                                        mainTexture_3 = Color.Lerp(mainTexture_3, secondTexture_3, secondTexture_Alpha_3);
                                         break;
 
                                     case MMData_MeshTextureAndColor.BLEND_TYPE.SecondTextureAlphaInvert:
-                                        mainTexture_1 = Color.Lerp(secondTexture_1, mainTexture_1, secondTexture_Alpha_R);
-                                        mainTexture_2 = Color.Lerp(secondTexture_2, mainTexture_2, secondTexture_Alpha_G);
-                                        mainTexture_3 = Color.Lerp(secondTexture_3, mainTexture_3, secondTexture_Alpha_Z);
+                                        mainTexture_1 = Color.Lerp(secondTexture_1, mainTexture_1, secondTexture_Alpha_1);
+                                        mainTexture_2 = Color.Lerp(secondTexture_2, mainTexture_2, secondTexture_Alpha_2);
+                                        mainTexture_3 = Color.Lerp(secondTexture_3, mainTexture_3, secondTexture_Alpha_3);
                                         break;
 
                                     case MMData_MeshTextureAndColor.BLEND_TYPE.VertexColorAlpha:
@@ -361,7 +359,7 @@ namespace VacuumShaders.MeshMaterializer
                             #region //Alpha
 
                             //Is second alpha 
-                            bool is2ndColor = !string.IsNullOrEmpty(mmMeshMainTexture.texture_2_Name) ? true : false;
+                            bool is2ndColor = !string.IsNullOrEmpty(mmMeshMainTexture.texture_2_Name);
 
 
                             // This runs after the colour blend. One, Zero and the modes that
@@ -377,37 +375,37 @@ namespace VacuumShaders.MeshMaterializer
                                     mainTexture_3.a = mainTexture_2.a = mainTexture_1.a = 0;
                                     break;
                                 case MMData_MeshTextureAndColor.ALPHA.MainTextureAlpha:
-                                    mainTexture_1.a = main_Texture_Alpha_R;
-                                    mainTexture_2.a = main_Texture_Alpha_G;
-                                    mainTexture_3.a = main_Texture_Alpha_Z;
+                                    mainTexture_1.a = mainTexture_Alpha_1;
+                                    mainTexture_2.a = mainTexture_Alpha_2;
+                                    mainTexture_3.a = mainTexture_Alpha_3;
                                     break;
                                 case MMData_MeshTextureAndColor.ALPHA.MainTextureAlphaInvert:
-                                    mainTexture_1.a = 1 - main_Texture_Alpha_R;
-                                    mainTexture_2.a = 1 - main_Texture_Alpha_G;
-                                    mainTexture_3.a = 1 - main_Texture_Alpha_Z;
+                                    mainTexture_1.a = 1 - mainTexture_Alpha_1;
+                                    mainTexture_2.a = 1 - mainTexture_Alpha_2;
+                                    mainTexture_3.a = 1 - mainTexture_Alpha_3;
                                     break;
                                 case MMData_MeshTextureAndColor.ALPHA.SeconTextureAlpha:
                                     // Without a second texture these modes give alpha 0.
-                                    mainTexture_1.a = (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_R : 0;
-                                    mainTexture_2.a = (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_G : 0;
-                                    mainTexture_3.a = (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_Z : 0;
+                                    mainTexture_1.a = (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_1 : 0;
+                                    mainTexture_2.a = (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_2 : 0;
+                                    mainTexture_3.a = (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_3 : 0;
                                     break;
                                 case MMData_MeshTextureAndColor.ALPHA.SeconTextureAlphaInvert:
-                                    mainTexture_1.a = (is2ndColor && perSubMeshData[s].secondTexture) ? 1 - secondTexture_Alpha_R : 0;
-                                    mainTexture_2.a = (is2ndColor && perSubMeshData[s].secondTexture) ? 1 - secondTexture_Alpha_G : 0;
-                                    mainTexture_3.a = (is2ndColor && perSubMeshData[s].secondTexture) ? 1 - secondTexture_Alpha_Z : 0;
+                                    mainTexture_1.a = (is2ndColor && perSubMeshData[s].secondTexture) ? 1 - secondTexture_Alpha_1 : 0;
+                                    mainTexture_2.a = (is2ndColor && perSubMeshData[s].secondTexture) ? 1 - secondTexture_Alpha_2 : 0;
+                                    mainTexture_3.a = (is2ndColor && perSubMeshData[s].secondTexture) ? 1 - secondTexture_Alpha_3 : 0;
                                     break;
                                 // Without a second texture the addend is 0 and the multiplier is
                                 // 1, leaving alpha as blended. BlendAdd can push alpha above 1.
                                 case MMData_MeshTextureAndColor.ALPHA.BlendAdd:
-                                    mainTexture_1.a += (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_R : 0;
-                                    mainTexture_2.a += (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_G : 0;
-                                    mainTexture_3.a += (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_Z : 0;
+                                    mainTexture_1.a += (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_1 : 0;
+                                    mainTexture_2.a += (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_2 : 0;
+                                    mainTexture_3.a += (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_3 : 0;
                                     break;
                                 case MMData_MeshTextureAndColor.ALPHA.BlendMultiply:
-                                    mainTexture_1.a *= (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_R : 1;
-                                    mainTexture_2.a *= (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_G : 1;
-                                    mainTexture_3.a *= (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_Z : 1;
+                                    mainTexture_1.a *= (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_1 : 1;
+                                    mainTexture_2.a *= (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_2 : 1;
+                                    mainTexture_3.a *= (is2ndColor && perSubMeshData[s].secondTexture) ? secondTexture_Alpha_3 : 1;
                                     break;
                                 case MMData_MeshTextureAndColor.ALPHA.BlendDecal:
                                     if (is2ndColor && perSubMeshData[s].secondTexture)
@@ -415,9 +413,9 @@ namespace VacuumShaders.MeshMaterializer
                                         // Lerps towards the second alpha by the second alpha
                                         // itself: main 0.2 and second 0.5 give 0.2 + (0.5 - 0.2) *
                                         // 0.5 = 0.35.
-                                        mainTexture_1.a = Mathf.Lerp(main_Texture_Alpha_R, secondTexture_Alpha_R, secondTexture_Alpha_R);
-                                        mainTexture_2.a = Mathf.Lerp(main_Texture_Alpha_G, secondTexture_Alpha_G, secondTexture_Alpha_G);
-                                        mainTexture_3.a = Mathf.Lerp(main_Texture_Alpha_Z, secondTexture_Alpha_Z, secondTexture_Alpha_Z);
+                                        mainTexture_1.a = Mathf.Lerp(mainTexture_Alpha_1, secondTexture_Alpha_1, secondTexture_Alpha_1);
+                                        mainTexture_2.a = Mathf.Lerp(mainTexture_Alpha_2, secondTexture_Alpha_2, secondTexture_Alpha_2);
+                                        mainTexture_3.a = Mathf.Lerp(mainTexture_Alpha_3, secondTexture_Alpha_3, secondTexture_Alpha_3);
                                     }
                                     break;
                                 case MMData_MeshTextureAndColor.ALPHA.VertexAlpha:
@@ -785,10 +783,10 @@ namespace VacuumShaders.MeshMaterializer
                 newMesh.SetTriangles(newTriangles[mats].ToArray(), mats);
             }
 
-            if (exisitingUV00) newMesh.SetUVs(0, new List<Vector4>(newUv00));
-            if (exisitingUV01) newMesh.SetUVs(1, new List<Vector4>(newUv01));
-            if (exisitingUV02) newMesh.SetUVs(2, new List<Vector4>(newUv02));
-            if (exisitingUV03) newMesh.SetUVs(3, new List<Vector4>(newUv03));
+            if (exisitingUV00) newMesh.SetUVs(0, newUv00);
+            if (exisitingUV01) newMesh.SetUVs(1, newUv01);
+            if (exisitingUV02) newMesh.SetUVs(2, newUv02);
+            if (exisitingUV03) newMesh.SetUVs(3, newUv03);
 
             if (exisitingNormals) newMesh.normals = newNormals.ToArray();
             if (exisitingTangents) newMesh.tangents = newTangents.ToArray();
