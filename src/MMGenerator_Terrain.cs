@@ -14,15 +14,14 @@ namespace VacuumShaders.MeshMaterializer
 			Vector4[] terrainTangents;
 
 			TerrainData terrainData = terrain.terrainData;
-			int resolutionU = mmTerrainToMesh.vertexCountVertical - 1;
-			int resolutionV = mmTerrainToMesh.vertexCountHorizontal - 1;
-			// Both grids use the same rule: ubegin is vertexCountHorizontal and runs along x, and
-			// vbegin is vertexCountVertical and runs along z. For example, 5 horizontal vertices
-			// on a terrain 100 wide give 4 cells, so u_step is 25.
-			float u_step = terrainData.size.x / resolutionV;
-			float v_step = terrainData.size.z / resolutionU;
-			int vbegin = resolutionU + 1;
-			int ubegin = resolutionV + 1;
+			int resolutionV = mmTerrainToMesh.vertexCountVertical - 1;
+			int resolutionU = mmTerrainToMesh.vertexCountHorizontal - 1;
+			// u runs along x and v along z. For example, 5 horizontal vertices on a terrain 100 wide
+			// give 4 cells, so u_step is 25.
+			float u_step = terrainData.size.x / resolutionU;
+			float v_step = terrainData.size.z / resolutionV;
+			int vVertexCount = resolutionV + 1;
+			int uVertexCount = resolutionU + 1;
 
 
 			bool saveUV = true;
@@ -41,16 +40,16 @@ namespace VacuumShaders.MeshMaterializer
 			if (mmOptimize.isEnabled && !mmOptimize.saveColor) saveColor = false;
 
 
-			// The grid is row-major with ubegin vertices per row, so vertex (u, v) is at index v *
-			// ubegin + u. Each cell becomes two triangles, which is 6 indices.
-			Vector3[] vertices = new Vector3[ubegin * vbegin];
-			int[] tris = new int[resolutionU * resolutionV * 6];
+			// The grid is row-major with uVertexCount vertices per row, so vertex (u, v) is at index v *
+			// uVertexCount + u. Each cell becomes two triangles, which is 6 indices.
+			Vector3[] vertices = new Vector3[uVertexCount * vVertexCount];
+			int[] tris = new int[resolutionV * resolutionU * 6];
 
-			Vector2[] uv = new Vector2[ubegin * vbegin];
+			Vector2[] uv = new Vector2[uVertexCount * vVertexCount];
 			int index = -1;
-			for (int v = 0; v < vbegin; v++)
+			for (int v = 0; v < vVertexCount; v++)
 			{
-				for (int u = 0; u < ubegin; u++)
+				for (int u = 0; u < uVertexCount; u++)
 				{
 					//x,z - vertex position in shader space
 					Vector3 pos = new Vector3(u * u_step, 0, v * v_step);
@@ -65,13 +64,13 @@ namespace VacuumShaders.MeshMaterializer
 			int v0 = 0;
 			int v1 = 0;
 			index = -1;
-			for (int v = 0; v < resolutionU; v++)
+			for (int v = 0; v < resolutionV; v++)
 			{
-				v0 = v * ubegin;
+				v0 = v * uVertexCount;
 				// v1 starts at 0 and grows before it is first used, so it always equals (v + 1) *
-				// ubegin, the start of the next row.
-				v1 += ubegin;
-				for (int u = 0; u < resolutionV; u++)
+				// uVertexCount, the start of the next row.
+				v1 += uVertexCount;
+				for (int u = 0; u < resolutionU; u++)
 				{
 					tris[++index] = v0 + u;
 					tris[++index] = v1 + u;
@@ -109,10 +108,10 @@ namespace VacuumShaders.MeshMaterializer
 			#region Color
 			if(saveColor)
 			{
-				Color[] c_AO = new Color[ubegin * vbegin];
+				Color[] c_TerrainTexture = new Color[uVertexCount * vVertexCount];
 				// This array has zero length when lightmapping is off. Only the lightmap blocks
 				// read it, and they are also gated on isEnabled.
-				Color[] c_Lightmap = new Color[mmLightmap.isEnabled ? ubegin * vbegin : 0];
+				Color[] c_Lightmap = new Color[mmLightmap.isEnabled ? uVertexCount * vVertexCount : 0];
 				Color[] c_IndirectLighting = null;
 				Color[] c_AmbientOcclussion = null;
 	
@@ -154,7 +153,7 @@ namespace VacuumShaders.MeshMaterializer
 							AO = 1 - ((1 - AO) * dirtColor.a);
 						}
 
-						if((int)mmAmbientOcclusion.saveChannel == 0 /*RGB*/)		
+						if(mmAmbientOcclusion.saveChannel == MMData_AmbientOcclusion.SAVE_CHANNEL.RGB_Override)		
 						{
 							if(aoDirtTextureCanBeBaked)
 							{
@@ -193,9 +192,9 @@ namespace VacuumShaders.MeshMaterializer
 				if(mmTerrainTexture.isEnabled)
 				{
 					index = -1;
-					for (int v = 0; v < vbegin; v++)
+					for (int v = 0; v < vVertexCount; v++)
 					{
-						for (int u = 0; u < ubegin; u++)
+						for (int u = 0; u < uVertexCount; u++)
 						{
 							// Scaling by 0.999 keeps the coordinate just under 1. The clamps below
 							// still bound the alphamap index to width - 1.
@@ -244,7 +243,7 @@ namespace VacuumShaders.MeshMaterializer
 
 							// This loop visits vertices in the same order as the vertex loop
 							// above, so index is the vertex index.
-							c_AO[index] = samplerColor;
+							c_TerrainTexture[index] = samplerColor;
 						}
 					}
 				}
@@ -277,13 +276,13 @@ namespace VacuumShaders.MeshMaterializer
 					if(mmTerrainTexture.isEnabled)
 					{
 	
-						Color[] ff = null;
+						Color[] centroidColors = null;
 						
 						if(mmTerrainTexture.samplingType == MMData_TerrainTexture.SAMPLING_TYPE.FlatHard || mmTerrainTexture.samplingType == MMData_TerrainTexture.SAMPLING_TYPE.FlatSmoother)
 						{
-							// Only FlatHard and FlatSmoother read ff, so it stays null for the
+							// Only FlatHard and FlatSmoother read centroidColors, so it stays null for the
 							// other modes.
-							ff = new Color[_currentMesh.triangles.Length / 3];
+							centroidColors = new Color[_currentMesh.triangles.Length / 3];
 						
 		
 							index = -1;
@@ -334,7 +333,7 @@ namespace VacuumShaders.MeshMaterializer
 									samplerColor.a = 0;
 								}
 		
-								ff[++index] = samplerColor;
+								centroidColors[++index] = samplerColor;
 							}
 						}
 						
@@ -363,15 +362,15 @@ namespace VacuumShaders.MeshMaterializer
 							switch (mmTerrainTexture.samplingType)
 							{
 							case MMData_TerrainTexture.SAMPLING_TYPE.Smooth:
-								color0 = c_AO[i1];
-								color1 = c_AO[i2];
-								color2 = c_AO[i3];		
+								color0 = c_TerrainTexture[i1];
+								color1 = c_TerrainTexture[i2];
+								color2 = c_TerrainTexture[i3];		
 								break;
 							case MMData_TerrainTexture.SAMPLING_TYPE.FlatHard:
 	
 								// Every triangle takes 3 indices, so i / 3 is the triangle number
-								// that ff is indexed by.
-								Color fhColor = ff[i/3];
+								// that centroidColors is indexed by.
+								Color fhColor = centroidColors[i/3];
 								color2 = fhColor;
 								color1 = fhColor;
 								color0 = fhColor;
@@ -379,7 +378,7 @@ namespace VacuumShaders.MeshMaterializer
 								break;
 							case MMData_TerrainTexture.SAMPLING_TYPE.FlatSmooth:
 	
-								Color fsColor = (c_AO[i1] + c_AO[i2] + c_AO[i3])/3;
+								Color fsColor = (c_TerrainTexture[i1] + c_TerrainTexture[i2] + c_TerrainTexture[i3])/3;
 								color2 = fsColor;
 								color1 = fsColor;
 								color0 = fsColor;
@@ -389,7 +388,7 @@ namespace VacuumShaders.MeshMaterializer
 	
 								// The three corner colours and the centroid sample are weighted
 								// equally, 1/4 each.
-								Color fssColor = (c_AO[i1] + c_AO[i2] + c_AO[i3] + ff[i/3])/4;
+								Color fssColor = (c_TerrainTexture[i1] + c_TerrainTexture[i2] + c_TerrainTexture[i3] + centroidColors[i/3])/4;
 								color2 = fssColor;
 								color1 = fssColor;
 								color0 = fssColor;
@@ -402,9 +401,9 @@ namespace VacuumShaders.MeshMaterializer
 							c_tempColors0[++index] = color2;
 						}
 					
-						// From here on, c_AO holds one colour per triangle corner rather than one
+						// From here on, c_TerrainTexture holds one colour per triangle corner rather than one
 						// per grid vertex.
-						c_AO = c_tempColors0;
+						c_TerrainTexture = c_tempColors0;
 					}
 	
 					#endregion
@@ -413,13 +412,13 @@ namespace VacuumShaders.MeshMaterializer
 					if(mmLightmap.isEnabled)
 					{
 	
-						Color[] cFinal = null;
+						Color[] centroidColors = null;
 						
-						// cFinal is filled only for FlatHard and FlatSmoother, the two modes that
+						// centroidColors is filled only for FlatHard and FlatSmoother, the two modes that
 						// read it.
 						if(mmLightmap.samplingType == MMData_Lightmap.SAMPLING_TYPE.FlatHard || mmLightmap.samplingType == MMData_Lightmap.SAMPLING_TYPE.FlatSmoother)
 						{
-							cFinal = new Color[_currentMesh.triangles.Length / 3];
+							centroidColors = new Color[_currentMesh.triangles.Length / 3];
 							
 		
 							index = -1;
@@ -436,7 +435,7 @@ namespace VacuumShaders.MeshMaterializer
 								
 								Color lightmap = lightMapTexture.GetPixelBilinear((uv0.x + uv1.x + uv2.x) / 3f, (uv0.y + uv1.y + uv2.y) / 3f);
 								
-								cFinal[++index] = DecodeLightmap(lightmap);
+								centroidColors[++index] = DecodeLightmap(lightmap);
 							}
 						}
 						
@@ -469,7 +468,7 @@ namespace VacuumShaders.MeshMaterializer
 								color2 = c_Lightmap[i3];		
 								break;
 							case MMData_Lightmap.SAMPLING_TYPE.FlatHard:
-								Color fhColor = cFinal[i/3];
+								Color fhColor = centroidColors[i/3];
 								color2 = fhColor;
 								color1 = fhColor;
 								color0 = fhColor;
@@ -485,7 +484,7 @@ namespace VacuumShaders.MeshMaterializer
 								break;
 							case MMData_Lightmap.SAMPLING_TYPE.FlatSmoother:
 								
-								Color fssColor = (c_Lightmap[i1] + c_Lightmap[i2] + c_Lightmap[i3] + cFinal[i/3])/4;
+								Color fssColor = (c_Lightmap[i1] + c_Lightmap[i2] + c_Lightmap[i3] + centroidColors[i/3])/4;
 								color2 = fssColor;
 								color1 = fssColor;
 								color0 = fssColor;
@@ -611,7 +610,7 @@ namespace VacuumShaders.MeshMaterializer
 					for(int t = 0; t < _currentMesh.vertexCount; t++)
 					{
 						// A disabled layer passes white to GetShaderColor.
-						Color tl = mmTerrainTexture.isEnabled ? c_AO[t] : Color.white;
+						Color tl = mmTerrainTexture.isEnabled ? c_TerrainTexture[t] : Color.white;
 						Color ao = mmAmbientOcclusion.isEnabled ? c_AmbientOcclussion[t] : Color.white;
 						Color il = mmIndirectLighting.isEnabled ? c_IndirectLighting[t] : Color.white;
 						Color lm = mmLightmap.isEnabled ? c_Lightmap[t] : Color.white;
@@ -726,7 +725,7 @@ namespace VacuumShaders.MeshMaterializer
 		private static void GenerateTerrainAmbientOcclusionTexture_ForChunkGrid(Mesh[] _meshes)
 		{
 			// Disable progress bar
-			ProgressFunction f = callback;
+			ProgressFunction callbackBackup = callback;
 			// The callback is cleared so that the nested occlusion calls do not report their own
 			// progress. It is restored at the end.
 			callback = null;
@@ -747,7 +746,7 @@ namespace VacuumShaders.MeshMaterializer
 			
 			for(int c = 0; c < _meshes.Length; c++)
 			{
-				f("Generating Ambient Occlusion [chunk " + c + " of " + _meshes.Length + "] ",  (float)c / _meshes.Length);
+				callbackBackup("Generating Ambient Occlusion [chunk " + c + " of " + _meshes.Length + "] ",  (float)c / _meshes.Length);
 				
 				colors.Add(GenerateMeshAmbientOcclusion(_meshes[c], terrainOriginalTransform, mmAmbientOcclusion));
 			}
@@ -799,7 +798,7 @@ namespace VacuumShaders.MeshMaterializer
 			}
 
 			// Restore progress bar
-			callback = f;
+			callback = callbackBackup;
 		}
 	
 		/// <summary>
