@@ -45,13 +45,12 @@ namespace VacuumShaders.MeshMaterializer
             }
 
 
-            int vc;
+            int vertexCount;
             if (mmSurfaceInfo.surfaceType == MMData_SurfaceInfo.SURFACE_TYPE.Flat)
             {
-                vc = mmTerrainToMesh.GetVertexCountPerChunk(mmSurfaceInfo.surfaceType);
-                mmTerrainToMesh.GetTriangleCountPerChunk();
+                vertexCount = mmTerrainToMesh.GetVertexCountPerChunk(mmSurfaceInfo.surfaceType);
 
-                if (vc > maxVertexCount)
+                if (vertexCount > maxVertexCount)
                 {
                     buildInfo.Add(CONVERTION_INFO.Vertex_Count_Limit_21666_Exceeded);
                     buildInfoFull.Add("(" + terrain.name + ") mesh can not be flattened bacause generated mesh vertex count will be more than 65,000");

@@ -977,7 +977,7 @@ namespace VacuumShaders.MeshMaterializer
                             }
                             else
                             {
-                                int mip = (int)Mathf.Lerp(1, (float)lightMapTexture.mipmapCount - 1, mmLightmap.mipmapBias);
+                                int mip = (int)Mathf.Lerp(1, lightMapTexture.mipmapCount - 1, mmLightmap.mipmapBias);
 
                                 lightMapTexture = GetTextureByMipmap(lightMapTexture, mip);
                                 // Clamp keeps sampling at atlas edges from wrapping into other

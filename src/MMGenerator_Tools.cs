@@ -108,7 +108,7 @@ namespace VacuumShaders.MeshMaterializer
                 // including 1.
                 if ( callback != null && i % 100 == 0 )
                 {
-                    callback( "Generating Ambient Occlusion " , (float)i / (float)_mesh.vertexCount );
+                    callback( "Generating Ambient Occlusion " , (float)i / _mesh.vertexCount );
                 }
 
                 // The camera sits on the vertex in world space and looks out along its normal.
@@ -180,7 +180,7 @@ namespace VacuumShaders.MeshMaterializer
             if ( width < 0 ) width = 0;
             if ( height < 0 ) height = 0;
 
-            Texture2D backupTexture = new Texture2D( (int)Mathf.Pow(2f, (float)width), (int)Mathf.Pow(2f, (float)height) , TextureFormat.ARGB32 , false );
+            Texture2D backupTexture = new Texture2D( (int)Mathf.Pow(2f, width), (int)Mathf.Pow(2f, height) , TextureFormat.ARGB32 , false );
 
             backupTexture.name = _srcTexture.name + "_mipmap_" + _mipmap;
             backupTexture.wrapMode = TextureWrapMode.Clamp;

@@ -372,7 +372,7 @@ namespace VacuumShaders.MeshMaterializer
 			Camera occlusionCam = occlusionGO.AddComponent<Camera>();
 			occlusionCam.enabled = false;
 			
-			VacuumShaders.MeshMaterializer.Internal.OcclusionRenderCamera occlusionRenderCamera = occlusionCam.gameObject.AddComponent<VacuumShaders.MeshMaterializer.Internal.OcclusionRenderCamera>();
+			Internal.OcclusionRenderCamera occlusionRenderCamera = occlusionCam.gameObject.AddComponent<Internal.OcclusionRenderCamera>();
 			
 			occlusionCam.clearFlags = CameraClearFlags.SolidColor;
 			occlusionCam.backgroundColor = Color.white;
@@ -401,17 +401,17 @@ namespace VacuumShaders.MeshMaterializer
 					// below 1.
 					if(i % 100 == 0)
 					{
-						callback("Generating Indirect Lighting ", (float)i / (float)_vertices.Length);
+						callback("Generating Indirect Lighting ", (float)i / _vertices.Length);
 					}
 				}
 
-				Vector3 localVertex = _transform.TransformPoint(_vertices[i]);
-				Vector3 localNormal = _transform.TransformDirection(_normals[i]).normalized;
+				Vector3 pointInWorld = _transform.TransformPoint(_vertices[i]);
+				Vector3 normalInWorld = _transform.TransformDirection(_normals[i]).normalized;
 				
-				occlusionGO.transform.position = localVertex;
+				occlusionGO.transform.position = pointInWorld;
 				// The camera sits at the world-space vertex and looks along the world-space
 				// normal.
-				occlusionGO.transform.LookAt(localVertex + localNormal);
+				occlusionGO.transform.LookAt(pointInWorld + normalInWorld);
 				
 				occlusionRenderCamera.isRendering = true;
 				
@@ -578,7 +578,7 @@ namespace VacuumShaders.MeshMaterializer
 				}
 				else
 				{
-					aoValues[i] = Mathf.Clamp01(1 - (aoValues[i] * _mmAmbientOcclusion.intensity / (float)_mmAmbientOcclusion.rayCount));
+					aoValues[i] = Mathf.Clamp01(1 - (aoValues[i] * _mmAmbientOcclusion.intensity / _mmAmbientOcclusion.rayCount));
 				}
 
 				aoValues[i] = Mathf.Pow(aoValues[i], _mmAmbientOcclusion.power);
@@ -658,17 +658,17 @@ namespace VacuumShaders.MeshMaterializer
 			{
 				if(callback != null && i % 100 == 0)
 				{
-					callback("Generating Ambient Occlusion ", (float)i / (float)_mesh.vertexCount);
+					callback("Generating Ambient Occlusion ", (float)i / _mesh.vertexCount);
 				}
 
 				
 				Vector3 localNormal = normals[i];
-				Vector3 localVertex = _transform.TransformPoint(vertices[i]);
+				Vector3 pointInWorld = _transform.TransformPoint(vertices[i]);
 				// Transforming vertex + normal and subtracting gives the world-space normal
 				// direction, including scale, before it is normalized.
 				Vector3 localNormalTR = _transform.TransformPoint(vertices[i] + localNormal);
 				
-				Vector3 normalDirection = (localNormalTR - localVertex).normalized;
+				Vector3 normalDirection = (localNormalTR - pointInWorld).normalized;
 				
 				float totalHit = 0;
 				for(int k = 0; k < _mmAmbientOcclusion.rayCount; k++)
@@ -687,7 +687,7 @@ namespace VacuumShaders.MeshMaterializer
 					rayTransformedDirection *= _mmAmbientOcclusion.range / rayTransformedDirection.magnitude;
 					
 					RaycastHit hit;
-					if(meshCollider.Raycast(new Ray(localVertex - reflectedRay * .1f, rayTransformedDirection), out hit, _mmAmbientOcclusion.range) && hit.distance > MMData_AmbientOcclusion.GetMinRange())
+					if(meshCollider.Raycast(new Ray(pointInWorld - reflectedRay * .1f, rayTransformedDirection), out hit, _mmAmbientOcclusion.range) && hit.distance > MMData_AmbientOcclusion.GetMinRange())
 					{
 						// Hits are weighted by closeness. With range 1, a hit at 0.25 adds 0.75.
 						// Hits closer than the minimum range are ignored.
@@ -714,7 +714,7 @@ namespace VacuumShaders.MeshMaterializer
 					{
 						if(i % 100 == 0)
 						{
-							callback("Generating Ambient Occlusion ", (float)i / (float)_mesh.vertexCount);
+							callback("Generating Ambient Occlusion ", (float)i / _mesh.vertexCount);
 						}
 					}
 
@@ -746,7 +746,7 @@ namespace VacuumShaders.MeshMaterializer
 							averageAO = averageAO + aoOutputValues[pointsToSmooth[j]];
 						}
 						
-						averageAO /= (float)pointsToSmooth.Count;
+						averageAO /= pointsToSmooth.Count;
 						
 						for(int j = 0; j < pointsToSmooth.Count; j++)
 						{
