@@ -587,9 +587,9 @@ namespace VacuumShaders.MeshMaterializer
 					
 					// The name is read before the copy and set again on the result, so the mesh
 					// keeps its name.
-					string n = _currentMesh.name;
+					string meshName = _currentMesh.name;
 					_currentMesh = CopyMeshAsFlat(ref _currentMesh);
-					_currentMesh.name = CorrectName(n);
+					_currentMesh.name = CorrectName(meshName);
 				}
 
 				#region Combine

@@ -98,7 +98,7 @@ namespace VacuumShaders.MeshMaterializer
 
 
             // create array for storing vertex occlusion values
-            float[ ] v3_verticesOcclusion = new float[ _mesh.vertexCount ];
+            float[ ] verticesOcclusion = new float[ _mesh.vertexCount ];
 
 
             // rener all vertices
@@ -123,7 +123,7 @@ namespace VacuumShaders.MeshMaterializer
                 while ( occlusionRenderCamera.isRendering ) { }
 
                 // Only the red channel is kept as the vertex occlusion value.
-                v3_verticesOcclusion[ i ] = occlusionRenderCamera.vertexAOValue.r;
+                verticesOcclusion[ i ] = occlusionRenderCamera.vertexAOValue.r;
             }
 
             // destroy recalculated normals
@@ -158,7 +158,7 @@ namespace VacuumShaders.MeshMaterializer
 
             UnityEngine.Random.seed = 1;
 
-            return v3_verticesOcclusion;
+            return verticesOcclusion;
         }
 
         /// <summary>
@@ -282,7 +282,7 @@ namespace VacuumShaders.MeshMaterializer
             }
 
             // Create material from shader
-            Material ttm_Mat = new Material( shader );
+            Material basemapMaterial = new Material( shader );
 
             // Cache Splatmap Textures ( not absolutely needed but in case if it is used many times )
             Texture2D[ ] splatmaps = _terrain.terrainData.alphamapTextures;
@@ -298,12 +298,12 @@ namespace VacuumShaders.MeshMaterializer
             }
 
             // Temp Texture2D
-            Texture2D txt2D = new Texture2D( 2 , 2 , TextureFormat.ARGB32 , false );
-            txt2D.SetPixels( new Color[ ] { Color.clear , Color.clear , Color.clear , Color.clear } );
-            txt2D.Apply( );
+            Texture2D clearTexture = new Texture2D( 2 , 2 , TextureFormat.ARGB32 , false );
+            clearTexture.SetPixels( new Color[ ] { Color.clear , Color.clear , Color.clear , Color.clear } );
+            clearTexture.Apply( );
 
             // Getting all Terrain splatmaps into single splatmap
-            RenderTexture altRT = RenderTexture.active;
+            RenderTexture renderTextureBackup = RenderTexture.active;
             RenderTexture splatmapRT = RenderTexture.GetTemporary( _width , _height , 24 );
             RenderTexture splatmapTMP = RenderTexture.GetTemporary( _width , _height , 24 );
 
@@ -312,7 +312,7 @@ namespace VacuumShaders.MeshMaterializer
             {
                 // Blitting the 2x2 transparent texture clears the accumulator to zero, so the
                 // diffuse and normal sums each start empty.
-                Graphics.Blit( txt2D , splatmapRT ); // clear texture
+                Graphics.Blit( clearTexture , splatmapRT ); // clear texture
 
                 for ( int i = 0 ; i < terrainSplatLength ; i++ )
                 {
@@ -322,26 +322,26 @@ namespace VacuumShaders.MeshMaterializer
                         // Each control texture holds the weights of four layers in its RGBA
                         // channels. Layer i reads control texture i / 4, channel i % 4, so layer 5
                         // uses splatmaps[1], channel 1.
-                        ttm_Mat.SetTexture( "_V_T2M_Control" , splatmaps[ i / 4 ] );
+                        basemapMaterial.SetTexture( "_V_T2M_Control" , splatmaps[ i / 4 ] );
                     }
 
-                    ttm_Mat.SetInt( "_V_T2M_ChannelIndex" , ( i % 4 ) );
+                    basemapMaterial.SetInt( "_V_T2M_ChannelIndex" , ( i % 4 ) );
 
                     // Diffuse texture is missing
                     if ( terrainSplatDiffuse[ i ] == null )
                     {
                         Debug.LogWarning( "Terrain '" + _terrain.name + "' is missing diffuse texture " + i );
-                        ttm_Mat.SetTexture( "_V_T2M_Splat_D" , null );
+                        basemapMaterial.SetTexture( "_V_T2M_Splat_D" , null );
                     }
                     else
                     {
                         // Correctly assigned diffuse texture
-                        ttm_Mat.SetTexture( "_V_T2M_Splat_D" , terrainSplatDiffuse[ i ] );
-                        ttm_Mat.SetVector( "_V_T2M_Splat_uvScale" , new Vector4( terrainSplatUVScale[ i ].x , terrainSplatUVScale[ i ].y , terrainSplatUVOffset[ i ].x , terrainSplatUVOffset[ i ].y ) );
+                        basemapMaterial.SetTexture( "_V_T2M_Splat_D" , terrainSplatDiffuse[ i ] );
+                        basemapMaterial.SetVector( "_V_T2M_Splat_uvScale" , new Vector4( terrainSplatUVScale[ i ].x , terrainSplatUVScale[ i ].y , terrainSplatUVOffset[ i ].x , terrainSplatUVOffset[ i ].y ) );
                     }
 
                     //  Blit diffuse to splatmap
-                    Graphics.Blit( splatmapRT , splatmapTMP , ttm_Mat , 0 );
+                    Graphics.Blit( splatmapRT , splatmapTMP , basemapMaterial , 0 );
                     // The pass reads splatmapRT as the running sum and writes into splatmapTMP,
                     // then copies back. This keeps each blit from sampling the texture it renders
                     // into, and each layer adds onto all the layers before it.
@@ -362,41 +362,41 @@ namespace VacuumShaders.MeshMaterializer
             if ( terrainSplatNormal != null )
             {
                 // clear texture
-                Graphics.Blit( txt2D , splatmapRT );
+                Graphics.Blit( clearTexture , splatmapRT );
 
                 for ( int i = 0 ; i < terrainSplatLength ; i++ )
                 {
                     // Control texture changed
                     if ( i % 4 == 0 )
                     {
-                        ttm_Mat.SetTexture( "_V_T2M_Control" , splatmaps[ i / 4 ] );
+                        basemapMaterial.SetTexture( "_V_T2M_Control" , splatmaps[ i / 4 ] );
                     }
 
-                    ttm_Mat.SetInt( "_V_T2M_ChannelIndex" , ( i % 4 ) );
+                    basemapMaterial.SetInt( "_V_T2M_ChannelIndex" , ( i % 4 ) );
 
                     // Normal texture is missing
                     if ( terrainSplatNormal[ i ] == null )
                     {
                         Debug.LogWarning( "Terrain '" + _terrain.name + "' is missing normal texture " + i );
-                        ttm_Mat.SetTexture( "_V_T2M_Splat_N" , null );
+                        basemapMaterial.SetTexture( "_V_T2M_Splat_N" , null );
                         // A missing normal layer gets a zero uv scale. A missing diffuse layer
                         // keeps whatever uv vector was last set.
-                        ttm_Mat.SetVector( "_V_T2M_Splat_uvScale" , Vector4.zero );
+                        basemapMaterial.SetVector( "_V_T2M_Splat_uvScale" , Vector4.zero );
                     }
                     else
                     {
                         // Correctly assigned normal texture
-                        ttm_Mat.SetTexture( "_V_T2M_Splat_N" , terrainSplatNormal[ i ] );
-                        ttm_Mat.SetVector( "_V_T2M_Splat_uvScale" , new Vector4( terrainSplatUVScale[ i ].x , terrainSplatUVScale[ i ].y , terrainSplatUVOffset[ i ].x , terrainSplatUVOffset[ i ].y ) );
+                        basemapMaterial.SetTexture( "_V_T2M_Splat_N" , terrainSplatNormal[ i ] );
+                        basemapMaterial.SetVector( "_V_T2M_Splat_uvScale" , new Vector4( terrainSplatUVScale[ i ].x , terrainSplatUVScale[ i ].y , terrainSplatUVOffset[ i ].x , terrainSplatUVOffset[ i ].y ) );
                     }
 
                     //  Blit normal to splatmap
-                    Graphics.Blit( splatmapRT , splatmapTMP , ttm_Mat , 1 );
+                    Graphics.Blit( splatmapRT , splatmapTMP , basemapMaterial , 1 );
                     Graphics.Blit( splatmapTMP , splatmapRT );
                 }
 
                 // Set normal output to correct scale and color
-                Graphics.Blit( splatmapRT , splatmapTMP , ttm_Mat , 2 );
+                Graphics.Blit( splatmapRT , splatmapTMP , basemapMaterial , 2 );
 
                 // Extract generated normalmap texture
                 RenderTexture.active = splatmapTMP;
@@ -412,11 +412,11 @@ namespace VacuumShaders.MeshMaterializer
             // Outside play mode the active render texture is left null rather than restored.
             if ( Application.isPlaying )
             {
-                RenderTexture.active = altRT;
+                RenderTexture.active = renderTextureBackup;
             }
 
-            UnityEngine.Object.DestroyImmediate( ttm_Mat );
-            UnityEngine.Object.DestroyImmediate( txt2D );
+            UnityEngine.Object.DestroyImmediate( basemapMaterial );
+            UnityEngine.Object.DestroyImmediate( clearTexture );
             RenderTexture.ReleaseTemporary( splatmapRT );
             RenderTexture.ReleaseTemporary( splatmapTMP );
         }
@@ -608,7 +608,7 @@ namespace VacuumShaders.MeshMaterializer
                 Graphics.Blit( helpTexture , target , matBlur , 1 );
             }
 
-            RenderTexture altRT = RenderTexture.active;
+            RenderTexture renderTextureBackup = RenderTexture.active;
 
             // Read GPU generated image to RAM
             RenderTexture.active = target;
@@ -635,7 +635,7 @@ namespace VacuumShaders.MeshMaterializer
             // Outside play mode the active render texture is left null rather than restored.
             if ( Application.isPlaying )
             {
-                RenderTexture.active = altRT;
+                RenderTexture.active = renderTextureBackup;
             }
 
             UnityEngine.Object.DestroyImmediate( matBlur );
